@@ -12,6 +12,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using static IndoorPositioningSystem.BluetoothResources;
+using static IndoorPositioningSystem.Helper.Bluetooth;
 
 namespace IndoorPositioningSystem
 {
@@ -79,12 +80,6 @@ namespace IndoorPositioningSystem
 
         #region Methods
 
-        private static string RemoveTrailingLineFeed(string deviceName)
-        {
-            // Only carriage returns are trimmed; a trailing '\n' is kept.
-            return deviceName.TrimEnd('\r');
-        }
-
         public (bool success, string error) GetBluetoothDeviceAsComPort(BluetoothDeviceInfo deviceInfo, string pin, Action<string> onStatusUpdate)
         {
             bool success = false;
@@ -150,7 +145,7 @@ namespace IndoorPositioningSystem
         /// <summary>
         /// Scans for bluetooth devices, awaiting the results.
         /// </summary>
-        public async Task<(bool success, String error, ReadOnlyCollection<BluetoothDeviceInfo> devices)> ScanForDevicesAsync()
+        public async Task<(bool Result, String ErrorMessage, ReadOnlyCollection<BluetoothDeviceInfo> devices)> ScanForDevicesAsync()
         {
             return await ScanForBluetoothDevicesAsync();
         }
@@ -172,14 +167,14 @@ namespace IndoorPositioningSystem
 
         private (string port, string error) EnableSerialPortService(BluetoothDeviceInfo deviceInfo, Action<string> onStatusUpdate)
         {
-            // This snapshot must be taken before SetServiceState so that the port the service
-            // creates shows up in the difference below.
-            List<string> comPortList = GetComPorts();
             string port = string.Empty;
             string error = string.Empty;
 
             try
             {
+                // This snapshot must be taken before SetServiceState so that the port the service
+                // creates shows up in the difference below.
+                List<string> comPortList = GetComPorts();
                 if (onStatusUpdate != null)
                     onStatusUpdate($"{RemoveTrailingLineFeed(deviceInfo.DeviceName)} : {StartingSerialPortService}");
 
@@ -263,6 +258,7 @@ namespace IndoorPositioningSystem
                 {
                     try
                     {
+                        devices = new BluetoothClient().DiscoverDevices().ToList();
                         result = true;
                     }
                     catch (PlatformNotSupportedException platformException)

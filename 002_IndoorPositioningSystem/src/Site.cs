@@ -522,7 +522,7 @@ namespace IndoorPositioningSystem {
 
         public static async Task<(IVipsUnit, bool, string, string)> UploadToVipsAsync(Site site, Comms comPort, string portName, bool isDynamicUpload, bool allowSavingOfSettings, Action<string> updateStatus, Action<string> updateConnectedUnit, IVipsUnit bluetoothUnit, int timeoutMilliseconds = 5000) => await Task.Run(() => UploadToVips(site, comPort, portName, isDynamicUpload, allowSavingOfSettings, updateStatus, updateConnectedUnit, bluetoothUnit, timeoutMilliseconds));
 
-        public static (IVipsUnit, bool, string, string) UploadToVips(Site site, Comms comPort, string portName, bool isDynamicUpload, bool allowSavingOfSettings, Action<string> updateStatus, Action<string> updateConnectedUnit, IVipsUnit bluetoothUnit, int timeoutMilliseconds = 5000) {
+        public static (IVipsUnit Unit, bool UploadSuccessful, string SuccessMessage, string ErrorMessage) UploadToVips(Site site, Comms comPort, string portName, bool isDynamicUpload, bool allowSavingOfSettings, Action<string> updateStatus, Action<string> updateConnectedUnit, IVipsUnit bluetoothUnit, int timeoutMilliseconds = 5000) {
             bool result = false;
             StringBuilder message = new StringBuilder(); //Message to user
             string uploadSummary = "";
@@ -793,7 +793,7 @@ namespace IndoorPositioningSystem {
             this.Radio.ClearHasChanged();
             this.HasChanged = false;
         }
-        public (bool IsValid, string Message) ConfigurationIsValidForUpload() {
+        public (bool IsValid, string ErrorMessage) ConfigurationIsValidForUpload() {
             StringBuilder result = new StringBuilder();
             if (this.Configuration == ConfigurationType.Vb3iConnected && this.LatitudeRadians == 0 && this.LongitudeRadians == 0) {
                 result.AppendLine(Resources.IntegratedModeLocationWarning);

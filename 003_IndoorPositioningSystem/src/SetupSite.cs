@@ -150,6 +150,7 @@ namespace IndoorPositioningSystem
 		ResponseError,
 		Nak,
 		CrcError,
-		CommandNotSupportedByUnit
+		CommandNotSupportedByUnit,
+		InvalidResponse
 	}
 }

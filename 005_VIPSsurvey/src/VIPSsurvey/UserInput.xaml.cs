@@ -11,6 +11,7 @@ using System.Text.Encodings;
 using System.Text.Json;
 
 using System.Security.Policy;
+using beaconSetup = VIPSsurvey.MainWindow;
 
 namespace VIPSsurvey
 {
