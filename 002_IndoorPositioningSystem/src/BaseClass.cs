@@ -28,14 +28,15 @@ namespace IndoorPositioningSystem {
 
         /// <summary>
         /// Stores a new value, marks the owner as changed and raises PropertyChanged; an equal
-        /// value changes nothing.
+        /// value changes nothing. Returns whether the value changed.
         /// </summary>
-        protected void SetProperty<T>(ref T field, T value, ref bool changed, [CallerMemberName] string propertyName = null) {
+        protected bool SetProperty<T>(ref T field, T value, ref bool changed, [CallerMemberName] string propertyName = null) {
             if (EqualityComparer<T>.Default.Equals(field, value))
-                return;
+                return false;
             field = value;
             changed = true;
             this.RaisePropertyChanged(propertyName);
+            return true;
         }
     }
 }

@@ -31,9 +31,7 @@ namespace IndoorPositioningSystem {
         public ModeType Mode {
             get { return this.mode; }
             set {
-                ModeType previous = this.mode;
-                this.SetProperty(ref this.mode, value, ref this.hasChanged);
-                if (previous != value)
+                if (this.SetProperty(ref this.mode, value, ref this.hasChanged))
                     this.OnModeChanged?.Invoke();
             }
         }

@@ -19,7 +19,7 @@ namespace IndoorPositioningSystem {
         private double delayMetres;
         private bool isSelectedForBluetoothUpload;
 
-        public virtual byte FriendlyIdentifier { get; set; } = 1;
+        public virtual byte FriendlyIdentifier => 1;
         public virtual ConnectedUnitType UnitType => ConnectedUnitType.Rover;
         public BeaconStatus Status { get; set; }
         public BluetoothDeviceInfo BluetoothInformation { get; private set; }

@@ -19,8 +19,6 @@ namespace InTheHand.Net
         public override bool Equals(object obj) => obj is BluetoothAddress other && other.Address == Address;
 
         public override int GetHashCode() => Address.GetHashCode();
-
-        public override string ToString() => Address.ToString("X12");
     }
 }
 
