@@ -21,8 +21,7 @@ namespace IndoorPositioningSystem.Helper
 
         public static string RemoveTrailingLineFeed(string deviceName)
         {
-            // Only carriage returns are trimmed; a trailing '\n' is kept.
-            return deviceName.TrimEnd('\r');
+            return deviceName.TrimEnd('\r', '\n');
         }
 
         public static string GetBluetoothSummaryUpload(string fileName, bool dynamicUpdate, List<string> unitsUpdated, List<string> unitsFailed, List<string> unitsOutOfRange)

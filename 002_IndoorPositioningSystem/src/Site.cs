@@ -498,8 +498,8 @@ namespace IndoorPositioningSystem {
             // collection handler are rewired here.
             this.SystemConfiguration.OnModeChanged = this.OnModeChanged;
 
-            // Ensure that there are fewer beacons than the maximum allowed.
-            while (this.SystemConfiguration.Beacons.Count >= MaximumNumberOfBeaconsAllowed)
+            // Ensure that there are no more beacons than the maximum allowed.
+            while (this.SystemConfiguration.Beacons.Count > MaximumNumberOfBeaconsAllowed)
                 this.SystemConfiguration.Beacons.RemoveAt(this.SystemConfiguration.Beacons.Count - 1);
 
             // Update the beacons so they know what the other beacons are so they can return distance from beacons.
@@ -507,6 +507,8 @@ namespace IndoorPositioningSystem {
                 // Each beacon needs the full list to resolve distances to others.
                 beacon.SetBeacons(this.SystemConfiguration.Beacons);
             }
+            foreach (var rover in SystemConfiguration.Rovers)
+                rover.SetRovers(this.SystemConfiguration.Rovers);
 
             this.Initialise();
         }
@@ -580,6 +582,7 @@ namespace IndoorPositioningSystem {
                                 } else {
                                     commsResult = TxDataResult.InvalidResponse;
                                     message.AppendLine($"{string.Format(Resources.UnitNotDefined, uniqueId)}");
+                                    uploadSummary = string.Format(Resources.UnitNotDefined, uniqueId);
                                 }
                             } else {
                                 message.AppendLine($"{Resources.ErrorReadingUnitIdentifier}{Environment.NewLine}{commsResult}");
@@ -858,7 +861,7 @@ namespace IndoorPositioningSystem {
         }
 
         /// <summary>
-        /// Farthest-point order: starting at the first beacon, each step adds the ranging beacon
+        /// Farthest-point order: starting at the first ranging beacon, each step adds the ranging beacon
         /// whose nearest distance to the path so far is largest, spreading early pings across the
         /// site.
         /// </summary>
@@ -866,11 +869,9 @@ namespace IndoorPositioningSystem {
             List<byte> result = null;
             if (beacons?.Count > 0) {
                 int usedBeaconCount = beacons.Sum(b => b.IsUsedForRanging ? 1 : 0);
-                List<Beacon> path = new List<Beacon>(usedBeaconCount) {
-                    beacons[0]
-                };
+                List<Beacon> path = beacons.Where(b => b.IsUsedForRanging).Take(1).ToList();
                 while (path.Count < usedBeaconCount) {
-                    double MinDist = 999, MaxDist = 0;
+                    double MinDist = 999, MaxDist = -1;
                     int NextNode = 0;
                     for (int i = 0; i < beacons.Count; i++) {
                         if (beacons[i].IsUsedForRanging) {
@@ -882,8 +883,6 @@ namespace IndoorPositioningSystem {
                                     // except for path[0], which sets the starting value.
                                     if (distToPath > 0 && distToPath < MinDist) MinDist = distToPath;
                                 }
-                                // If no candidate beats zero, NextNode stays 0 and the first
-                                // beacon is added again.
                                 if (MinDist > MaxDist) {
                                     MaxDist = MinDist;
                                     NextNode = i;

@@ -14,12 +14,17 @@ namespace IndoorPositioningSystem {
         void SetBluetoothInformation(BluetoothDeviceInfo bluetoothInformation, bool markAsChanged);
     }
 
+    /// <summary>
+    /// A rover knows the list it is in: its friendly identifier is its position in that list plus
+    /// one.
+    /// </summary>
     [DataContract]
     public class Rover : BaseClass, IVipsUnit {
         private double delayMetres;
         private bool isSelectedForBluetoothUpload;
 
-        public virtual byte FriendlyIdentifier => 1;
+        public Collection<Rover> Rovers { get; private set; }
+        public virtual byte FriendlyIdentifier => (byte)((this.Rovers?.IndexOf(this) ?? -1) + 1);
         public virtual ConnectedUnitType UnitType => ConnectedUnitType.Rover;
         public BeaconStatus Status { get; set; }
         public BluetoothDeviceInfo BluetoothInformation { get; private set; }
@@ -34,6 +39,7 @@ namespace IndoorPositioningSystem {
             get { return this.isSelectedForBluetoothUpload; }
             set { this.SetProperty(ref this.isSelectedForBluetoothUpload, value, ref this.hasChanged); }
         }
+        public void SetRovers(Collection<Rover> rovers) => this.Rovers = rovers;
         public void SetBluetoothInformation(BluetoothDeviceInfo bluetoothInformation, bool markAsChanged) {
             this.BluetoothInformation = bluetoothInformation;
             this.hasChanged |= markAsChanged;

@@ -331,21 +331,21 @@ namespace IndoorPositioningSystem
             if (result == TxDataResult.Success)
             {
                 // Unlike the identifiers, these fields are big-endian 16-bit values starting at
-                // offset 7: main version at 7 to 12 and Bluetooth version at 13 to 18. For
+                // offset 8: main version at 8 to 13 and Bluetooth version at 14 to 19. For
                 // example, 00 02 gives Major 2.
-                int Major = (response[7] << 8);
-                Major |= response[8];
-                int Minor = (response[9] << 8);
-                Minor |= response[10];
-                int Build = (response[11] << 8);
-                Build |= response[12];
+                int Major = (response[8] << 8);
+                Major |= response[9];
+                int Minor = (response[10] << 8);
+                Minor |= response[11];
+                int Build = (response[12] << 8);
+                Build |= response[13];
                 firmwareVersion = new System.Version(Major, Minor, Build);
-                Major = (response[13] << 8);
-                Major |= response[14];
-                Minor = (response[15] << 8);
-                Minor |= response[16];
-                Build = (response[17] << 8);
-                Build |= response[18];
+                Major = (response[14] << 8);
+                Major |= response[15];
+                Minor = (response[16] << 8);
+                Minor |= response[17];
+                Build = (response[18] << 8);
+                Build |= response[19];
                 bluetoothFirmwareVersion = new System.Version(Major, Minor, Build);
                 return result;
             }
@@ -580,9 +580,8 @@ namespace IndoorPositioningSystem
         {
             List<byte> response;
             TxDataResult result = SendCommand(CommandType.Get, Command.Checksum, new byte[0], out response, timeoutMilliSeconds);
-            // Only the byte at offset 8 is read, so the checksum returned here fits in a single
-            // byte.
-            checksum = (UInt16)(result == TxDataResult.Success ? response[8] : 0);
+            // The checksum is the two bytes at offset 8, low byte first, as it is sent.
+            checksum = (UInt16)(result == TxDataResult.Success ? response[8] | (response[9] << 8) : 0);
             return result;
         }
         public TxDataResult SetSiteConfigurationChecksum(UInt16 checksum, int timeoutMilliSeconds = 5000)

@@ -113,7 +113,7 @@ namespace InTheHand.Net.Sockets
                 throw new PlatformNotSupportedException("No Bluetooth radio was found.");
             // Each device's address is its place in the list, so it stays the same between scans.
             return names.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)
-                .Select((name, i) => new BluetoothDeviceInfo(new BluetoothAddress(i + 1), name.Trim()));
+                .Select((name, i) => new BluetoothDeviceInfo(new BluetoothAddress(i + 1), name));
         }
     }
 }

@@ -194,10 +194,8 @@ namespace PositioningUnit
                     Ack(command, UInt32(uniqueId), $"{name} unique id {uniqueId}");
                     return;
                 case "GH":
-                    // The host reads big-endian 16-bit pairs from frame byte 7 (the length's top byte, 0)
-                    // to 18: so the payload is major (1 byte), minor, build, then the Bluetooth major,
-                    // minor and build, each 16-bit big-endian.
-                    byte[] data = new[] { (byte)firmware.Major }.Concat(BigEndian(firmware.Minor)).Concat(BigEndian(Math.Max(0, firmware.Build)))
+                    // Major, minor and build, then the Bluetooth major, minor and build, each 16-bit big-endian.
+                    byte[] data = BigEndian(firmware.Major).Concat(BigEndian(firmware.Minor)).Concat(BigEndian(Math.Max(0, firmware.Build)))
                         .Concat(BigEndian(BluetoothFirmware.Major)).Concat(BigEndian(BluetoothFirmware.Minor)).Concat(BigEndian(BluetoothFirmware.Build)).ToArray();
                     Ack(command, data, $"{name} firmware data {firmware}, Bluetooth {BluetoothFirmware}");
                     return;

@@ -59,7 +59,7 @@ namespace IndoorPositioningSystem.Tests
         [Fact]
         public async Task ADeviceIsPairedBeforeItsSerialPortAndRemovedAfter()
         {
-            Environment.SetEnvironmentVariable(BluetoothClient.DevicesInRangeVariable, "VIPS 2001");
+            Environment.SetEnvironmentVariable(BluetoothClient.DevicesInRangeVariable, "VIPS 2001\r\n");
             var bluetooth = new BluetoothConnection();
             var scan = await bluetooth.ScanForDevicesAsync();
             BluetoothDeviceInfo device = Assert.Single(scan.devices);

@@ -29,6 +29,12 @@ namespace IndoorPositioningSystem.Tests
                 string log = unit.WaitForLog("D M");
                 Assert.Contains("M I measurement information", log);
                 Assert.Contains("checksum ok", log);
+                using (var comms = new Comms())
+                {
+                    comms.OpenPort.Execute(unit.Port);
+                    Assert.Equal(TxDataResult.Success, comms.GetSiteConfigurationChecksum(out ushort checksum));
+                    Assert.Contains($"checksum ok {checksum:X4} ", log);
+                }
             }
         }
 
@@ -58,10 +64,11 @@ namespace IndoorPositioningSystem.Tests
         {
             using (var unit = new UnitStandIn(50 + protocolVersion, unitType, identifier, protocolVersion))
             {
-                var (success, successMessage, _) = await SampleSite().WriteToUnit(unit.Port);
+                var (success, successMessage, summary) = await SampleSite().WriteToUnit(unit.Port);
 
                 Assert.False(success);
                 Assert.Contains(expected, successMessage);
+                Assert.Contains(Resources.Fail, summary);
                 Assert.DoesNotContain("S S", unit.WaitForLog("G U"));
             }
         }

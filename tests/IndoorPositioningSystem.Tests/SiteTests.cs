@@ -126,6 +126,13 @@ namespace IndoorPositioningSystem.Tests
             Assert.Equal(new byte[] { 2, 1, 3 }, site.PingTable[2].Take(3));
             Assert.Equal(new byte[] { 3, 2, 1 }, site.PingTable[3].Take(3));
             Assert.All(site.PingTable.Skip(1), row => Assert.Equal(new byte[9], row.Skip(3)));
+            // Every used beacon is in the search pattern once, beacons at distance 0 included,
+            // starting at the first used beacon.
+            Assert.Equal(new byte[] { 1, 3, 2 }, NewSite(ModeType.HighAccuracy, 0, 0, 10).PingTable[0].Take(3));
+            Assert.Equal(new byte[] { 1, 4, 2, 3 }, NewSite(ModeType.HighAccuracy, 5, 5, 5, 40).PingTable[0].Take(4));
+            site.SystemConfiguration.Beacons[0].IsUsedForRanging = false;
+            Site.CalculatePingTable(site);
+            Assert.Equal(new byte[] { 2, 3, 0 }, site.PingTable[0].Take(3));
         }
 
         [Fact]
@@ -160,7 +167,9 @@ namespace IndoorPositioningSystem.Tests
         public void ASavedSiteReopensTheSameAndHasChangedFollowsEdits()
         {
             string path = Path.GetTempFileName();
-            Site site = NewSite(ModeType.HighDynamics, 0, 10, 30);
+            // The most beacons a site may hold, and two rovers.
+            Site site = NewSite(ModeType.HighDynamics, Enumerable.Range(0, Site.MaximumNumberOfBeaconsAllowed).Select(i => i * 10.0).ToArray());
+            site.SystemConfiguration.Rovers.Add(new Rover { Identifier = 2002 });
             site.Identifier = 9;
             site.LatitudeRadians = 0.5;
             Assert.True(site.HasChanged);
@@ -171,6 +180,8 @@ namespace IndoorPositioningSystem.Tests
 
             Assert.False(reopened.HasChanged);
             Assert.Equal(9u, reopened.Identifier);
+            Assert.Equal(Site.MaximumNumberOfBeaconsAllowed, reopened.SystemConfiguration.Beacons.Count);
+            Assert.Equal(new byte[] { 1, 2 }, reopened.SystemConfiguration.Rovers.Select(r => r.FriendlyIdentifier));
             Assert.Equal(0.5, reopened.LatitudeRadians);
             Assert.Equal(site.PingTable, reopened.PingTable);
             Assert.Equal(site.ConfigurationAsByteArray(9, 3), reopened.ConfigurationAsByteArray(9, 3));
