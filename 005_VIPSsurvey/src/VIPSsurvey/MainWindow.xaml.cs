@@ -189,7 +189,8 @@ namespace VIPSsurvey
                             x = b.GetProperty("XMetres").GetDouble(),
                             y = b.GetProperty("YMetres").GetDouble(),
                             z = b.GetProperty("UpMetres").GetDouble(),
-                            upOrientation = b.GetProperty("UpOrientation").GetBoolean()
+                            // The library reads a beacon without UpOrientation as up-oriented.
+                            upOrientation = !b.TryGetProperty("UpOrientation", out JsonElement up) || up.GetBoolean()
                         });
                 beacons = list;
                 statusLabel.Content = beacons.Count + " beacons loaded";
