@@ -281,12 +281,14 @@ namespace IndoorPositioningSystem
             // only the Ports class.
             using (ManagementObjectSearcher currentlyConnectedSerialPortDevices =
                 new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity WHERE Caption like '%(COM%'"))
+            using (ManagementObjectCollection devices = currentlyConnectedSerialPortDevices.Get())
 
-            foreach (ManagementBaseObject port in currentlyConnectedSerialPortDevices.Get().Cast<ManagementBaseObject>()
+            foreach (ManagementBaseObject port in devices.Cast<ManagementBaseObject>()
                 .Where(p => string.Equals(p["PNPClass"].ToString(), "Ports")))
             {
-                if (IsValidDevice(port["PNPDeviceID"].ToString()))
-                    ports.Add($"COM{GetPortNumber(port["Caption"].ToString())}");
+                using (port)
+                    if (IsValidDevice(port["PNPDeviceID"].ToString()))
+                        ports.Add($"COM{GetPortNumber(port["Caption"].ToString())}");
             }
 
             return ports;

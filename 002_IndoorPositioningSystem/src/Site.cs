@@ -83,7 +83,7 @@ namespace IndoorPositioningSystem {
         }
 
         public Site(VariantType variant) {
-            // Mode changes recalculate the ping table on a background task.
+            // Mode changes recalculate the ping table.
             this.systemSettings.OnModeChanged = this.OnModeChanged;
 
             this.CreationDateTime = DateTime.Now;
@@ -532,85 +532,87 @@ namespace IndoorPositioningSystem {
             updateConnectedUnit?.Invoke($"{Resources.DetectingUnit}{(bluetoothUnit == null ? "" : " " + Bluetooth.RemoveTrailingLineFeed(bluetoothUnit.BluetoothInformation.DeviceName))}");
 
             comPort.OpenPort.Execute(portName);
-            if (comPort.PortIsOpen) {
-                string bluetoothDesciptor = bluetoothUnit == null ? "" : Bluetooth.RemoveTrailingLineFeed(bluetoothUnit.BluetoothInformation.DeviceName) + " : "; //used for updating status
+            try {
+                if (comPort.PortIsOpen) {
+                    string bluetoothDesciptor = bluetoothUnit == null ? "" : Bluetooth.RemoveTrailingLineFeed(bluetoothUnit.BluetoothInformation.DeviceName) + " : "; //used for updating status
 
-                uint uniqueId = 0;
-                ConnectedUnitType connectedUnitType = ConnectedUnitType.None;
-                updateStatus?.Invoke(bluetoothDesciptor + Resources.SetQuiet);
+                    uint uniqueId = 0;
+                    ConnectedUnitType connectedUnitType = ConnectedUnitType.None;
+                    updateStatus?.Invoke(bluetoothDesciptor + Resources.SetQuiet);
 
-                //Set the unit into keep quiet mode
-                comPort.SetQuiet(2000);
-                updateStatus?.Invoke(bluetoothDesciptor + Resources.GetUnitInformation);
+                    //Set the unit into keep quiet mode
+                    comPort.SetQuiet(2000);
+                    updateStatus?.Invoke(bluetoothDesciptor + Resources.GetUnitInformation);
 
-                //Get some data off the connected unit
-                if (comPort.GetFirmwareVersion(true, out bool isRover, out Version firmwareVersion, out Version bootVersion, out string bootloaderDescriptor, new List<int> { 115200 })) {
-                    connectedUnitType = isRover ? ConnectedUnitType.Rover : ConnectedUnitType.Beacon;
+                    //Get some data off the connected unit
+                    if (comPort.GetFirmwareVersion(true, out bool isRover, out Version firmwareVersion, out Version bootVersion, out string bootloaderDescriptor, new List<int> { 115200 })) {
+                        connectedUnitType = isRover ? ConnectedUnitType.Rover : ConnectedUnitType.Beacon;
 
-                    updateStatus?.Invoke(bluetoothDesciptor + Resources.GetProtocolVersion);
+                        updateStatus?.Invoke(bluetoothDesciptor + Resources.GetProtocolVersion);
 
-                    TxDataResult commsResult = comPort.GetProtocolVersion(out int unitProtocolVersion, 5000);
+                        TxDataResult commsResult = comPort.GetProtocolVersion(out int unitProtocolVersion, 5000);
 
-                    if (commsResult == TxDataResult.Success) {
-                        // Units reporting a newer protocol than this software are refused.
-                        if (CurrentProtocolVersion >= unitProtocolVersion) {
-                            updateStatus?.Invoke(bluetoothDesciptor + Resources.ReadUnitSerialNumber);
-                            commsResult = comPort.GetBeaconUniqueIdentifier(out uniqueId, 5000);
+                        if (commsResult == TxDataResult.Success) {
+                            // Units reporting a newer protocol than this software are refused.
+                            if (CurrentProtocolVersion >= unitProtocolVersion) {
+                                updateStatus?.Invoke(bluetoothDesciptor + Resources.ReadUnitSerialNumber);
+                                commsResult = comPort.GetBeaconUniqueIdentifier(out uniqueId, 5000);
 
-                            if (commsResult == TxDataResult.Success) {
-                                connectedUnitType = IsConnectedUnitValidForCurrentConfiguration(connectedUnitType, uniqueId, site.SystemConfiguration, allowSavingOfSettings);
-                                if (connectedUnitType != ConnectedUnitType.None) {
-                                    //Connected unit and site match
-                                    uploadedUnit = connectedUnitType != ConnectedUnitType.Rover ? (IVipsUnit)site.SystemConfiguration.Beacons.First(b => b.Identifier == uniqueId) : site.SystemConfiguration.Rovers.First(r => r.Identifier == uniqueId);
-                                    uploadedUnit.Status = BeaconStatus.Configuring;
+                                if (commsResult == TxDataResult.Success) {
+                                    connectedUnitType = IsConnectedUnitValidForCurrentConfiguration(connectedUnitType, uniqueId, site.SystemConfiguration, allowSavingOfSettings);
+                                    if (connectedUnitType != ConnectedUnitType.None) {
+                                        //Connected unit and site match
+                                        uploadedUnit = connectedUnitType != ConnectedUnitType.Rover ? (IVipsUnit)site.SystemConfiguration.Beacons.First(b => b.Identifier == uniqueId) : site.SystemConfiguration.Rovers.First(r => r.Identifier == uniqueId);
+                                        uploadedUnit.Status = BeaconStatus.Configuring;
 
-                                    updateConnectedUnit?.Invoke($"{(connectedUnitType == ConnectedUnitType.Rover ? Resources.ConnectedToRover : Resources.ConnectedToBeacon)} ID: {uniqueId}");
+                                        updateConnectedUnit?.Invoke($"{(connectedUnitType == ConnectedUnitType.Rover ? Resources.ConnectedToRover : Resources.ConnectedToBeacon)} ID: {uniqueId}");
 
-                                    if (isDynamicUpload)
-                                        result = DynamicUploadToVips(site, comPort, uniqueId, connectedUnitType == ConnectedUnitType.Rover, unitProtocolVersion, updateStatus, updateConnectedUnit, message, ref uploadSummary, timeoutMilliseconds, bluetoothDesciptor);
-                                    else
-                                        result = StandardUploadToVips(site, comPort, uniqueId, connectedUnitType == ConnectedUnitType.Rover, unitProtocolVersion, updateStatus, updateConnectedUnit, message, ref uploadSummary, timeoutMilliseconds, bluetoothDesciptor);
+                                        if (isDynamicUpload)
+                                            result = DynamicUploadToVips(site, comPort, uniqueId, connectedUnitType == ConnectedUnitType.Rover, unitProtocolVersion, updateStatus, updateConnectedUnit, message, ref uploadSummary, timeoutMilliseconds, bluetoothDesciptor);
+                                        else
+                                            result = StandardUploadToVips(site, comPort, uniqueId, connectedUnitType == ConnectedUnitType.Rover, unitProtocolVersion, updateStatus, updateConnectedUnit, message, ref uploadSummary, timeoutMilliseconds, bluetoothDesciptor);
 
-                                    //update the status of the uploaded unit
-                                    if (uploadedUnit != null) {
-                                        if (result) {
-                                            uploadedUnit.Status = BeaconStatus.Configured;
-                                            uploadedUnit.IsSelectedForBluetoothUpload = false;
-                                        } else
-                                            uploadedUnit.Status = BeaconStatus.Error;
+                                        //update the status of the uploaded unit
+                                        if (uploadedUnit != null) {
+                                            if (result) {
+                                                uploadedUnit.Status = BeaconStatus.Configured;
+                                                uploadedUnit.IsSelectedForBluetoothUpload = false;
+                                            } else
+                                                uploadedUnit.Status = BeaconStatus.Error;
+                                        }
+                                    } else {
+                                        commsResult = TxDataResult.InvalidResponse;
+                                        message.AppendLine($"{string.Format(Resources.UnitNotDefined, uniqueId)}");
+                                        uploadSummary = string.Format(Resources.UnitNotDefined, uniqueId);
                                     }
                                 } else {
-                                    commsResult = TxDataResult.InvalidResponse;
-                                    message.AppendLine($"{string.Format(Resources.UnitNotDefined, uniqueId)}");
-                                    uploadSummary = string.Format(Resources.UnitNotDefined, uniqueId);
+                                    message.AppendLine($"{Resources.ErrorReadingUnitIdentifier}{Environment.NewLine}{commsResult}");
+                                    uploadSummary = Resources.ErrorReadingUnitIdentifier;
                                 }
                             } else {
-                                message.AppendLine($"{Resources.ErrorReadingUnitIdentifier}{Environment.NewLine}{commsResult}");
-                                uploadSummary = Resources.ErrorReadingUnitIdentifier;
+                                message.AppendLine($"{Resources.SoftwareIsOutOfDate}{Environment.NewLine}{Resources.PleaseUpgradeToLatestVersion}");
+                                uploadSummary = $"{Resources.SoftwareIsOutOfDate}{Environment.NewLine}{Resources.PleaseUpgradeToLatestVersion}";
                             }
                         } else {
-                            message.AppendLine($"{Resources.SoftwareIsOutOfDate}{Environment.NewLine}{Resources.PleaseUpgradeToLatestVersion}");
-                            uploadSummary = $"{Resources.SoftwareIsOutOfDate}{Environment.NewLine}{Resources.PleaseUpgradeToLatestVersion}";
+                            message.AppendLine($"{Resources.ErrorReadingProtocolVersion}{Environment.NewLine}{commsResult}");
+                            uploadSummary = Resources.ErrorReadingProtocolVersion;
                         }
                     } else {
-                        message.AppendLine($"{Resources.ErrorReadingProtocolVersion}{Environment.NewLine}{commsResult}");
-                        uploadSummary = Resources.ErrorReadingProtocolVersion;
+                        message.AppendLine($"{Resources.ErrorReadingUnitInformation}");
+                        if (!string.IsNullOrEmpty(bootloaderDescriptor)) message.AppendLine($"{bootloaderDescriptor}");
+                        uploadSummary = Resources.ErrorReadingUnitInformation;
                     }
-                } else {
-                    message.AppendLine($"{Resources.ErrorReadingUnitInformation}");
-                    if (!string.IsNullOrEmpty(bootloaderDescriptor)) message.AppendLine($"{bootloaderDescriptor}");
-                    uploadSummary = Resources.ErrorReadingUnitInformation;
-                }
 
-                uploadSummary = GetUploadSummary(site.FileName, connectedUnitType, uniqueId, firmwareVersion, uploadSummary);
-            } else
-                message.AppendLine($"{Resources.FailedToOpenComPort}");
-
-            // Bluetooth links are fully cleaned up; wired ports are only closed.
-            if (bluetoothUnit != null) {
-                comPort.ClosePortAndCleanup();
-            } else
-                comPort.ClosePort.Execute(null);
+                    uploadSummary = GetUploadSummary(site.FileName, connectedUnitType, uniqueId, firmwareVersion, uploadSummary);
+                } else
+                    message.AppendLine($"{Resources.FailedToOpenComPort}");
+            } finally {
+                // Bluetooth links are fully cleaned up; wired ports are only closed.
+                if (bluetoothUnit != null) {
+                    comPort.ClosePortAndCleanup();
+                } else
+                    comPort.ClosePort.Execute(null);
+            }
 
             return (uploadedUnit, result, message.ToString(), uploadSummary);
         }
@@ -794,6 +796,8 @@ namespace IndoorPositioningSystem {
         public override void ClearHasChanged() {
             this.SystemConfiguration.ClearHasChanged();
             this.Radio.ClearHasChanged();
+            this.Can.ClearHasChanged();
+            this.Serial.ClearHasChanged();
             this.HasChanged = false;
         }
         public (bool IsValid, string ErrorMessage) ConfigurationIsValidForUpload() {
@@ -801,8 +805,9 @@ namespace IndoorPositioningSystem {
             if (this.Configuration == ConfigurationType.Vb3iConnected && this.LatitudeRadians == 0 && this.LongitudeRadians == 0) {
                 result.AppendLine(Resources.IntegratedModeLocationWarning);
             }
-            // A valid table has the search pattern row plus one row per beacon.
-            if (this.PingTable.Count != this.SystemConfiguration.Beacons.Count + 1) {
+            // A valid table has the search pattern row plus one row per beacon; a missing table is
+            // not valid.
+            if (this.PingTable?.Count != this.SystemConfiguration.Beacons.Count + 1) {
                 result.AppendLine(Resources.PingTableLengthWarning);
             }
             if (this.SystemConfiguration.Rovers.Count > 1) {
@@ -977,11 +982,9 @@ namespace IndoorPositioningSystem {
         }
 
         /// <summary>
-        /// Runs off the calling thread, so PingTable can change while other code reads it.
+        /// Runs on the calling thread, so PingTable is not replaced while other code reads it.
         /// </summary>
-        private void OnModeChanged() => Task.Factory.StartNew(() => {
-            CalculatePingTable(this);
-        });
+        private void OnModeChanged() => CalculatePingTable(this);
 
         private bool PingTableHasChanged(List<List<byte>> lhs, List<List<byte>> rhs) {
             // Null on one side only counts as a change; both null counts as unchanged.

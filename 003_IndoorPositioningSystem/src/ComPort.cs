@@ -445,7 +445,7 @@ namespace IndoorPositioningSystem
 			}
 			ReadIndex = 0;
 			WriteIndex = 0;
-			lock (ReturnedData)
+			lock (ReturnedDataLock)
 			{
 				ReturnedData.Clear();
 				CrcString.Clear();

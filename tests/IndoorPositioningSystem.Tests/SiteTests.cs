@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Xunit;
 
 namespace IndoorPositioningSystem.Tests
@@ -142,8 +141,6 @@ namespace IndoorPositioningSystem.Tests
 
             site.SystemConfiguration.Mode = ModeType.HighDynamics;
 
-            for (int i = 0; i < 100 && site.PingTable[0].Count != 8; i++)
-                Thread.Sleep(20);
             Assert.All(site.PingTable, row => Assert.Equal(8, row.Count));
             Assert.Equal(3, site.NumberOfElementsInPingTable(site.PingTable));
         }
@@ -172,6 +169,8 @@ namespace IndoorPositioningSystem.Tests
             site.SystemConfiguration.Rovers.Add(new Rover { Identifier = 2002 });
             site.Identifier = 9;
             site.LatitudeRadians = 0.5;
+            site.Can.Identifier = 1;
+            site.Serial.Identifier = 1;
             Assert.True(site.HasChanged);
 
             Site.SaveConfigurationFile(path, site);
@@ -197,6 +196,7 @@ namespace IndoorPositioningSystem.Tests
             Site site = NewSite(ModeType.HighAccuracy, 0, 10);
             site.LatitudeRadians = 0.9;
             Assert.Equal((true, ""), site.ConfigurationIsValidForUpload());
+            Assert.Contains(Resources.PingTableLengthWarning, new Site(VariantType.Vips).ConfigurationIsValidForUpload().ErrorMessage);
 
             site.LatitudeRadians = 0;
             site.SystemConfiguration.Beacons.Add(new Beacon(site.SystemConfiguration.Beacons) { Identifier = 1009 });
