@@ -58,13 +58,13 @@ class AveragedIMUMeasures
         GyroTotalMin = 0;
         if (rawPoints.Count > 0)
         {
-            // The overall extremes start from the first sample's axis 0 and are then compared
-            // against every axis's max and min below. With samples present, they are not forced to
-            // include zero.
-            AccelTotalMax = (float) rawPoints[0].accel[0];
-            AccelTotalMin = (float) rawPoints[0].accel[0];
-            GyroTotalMax = (float) rawPoints[0].gyro[0];
-            GyroTotalMin = (float) rawPoints[0].gyro[0];
+            // The overall extremes start from the first sample's axis 0, clamped like the per-axis
+            // values, and are then compared against every axis's max and min below. With samples
+            // present, they are not forced to include zero.
+            AccelTotalMax = (float) Math.Min(rawPoints[0].accel[0], 1960);
+            AccelTotalMin = (float) Math.Max(rawPoints[0].accel[0], -1960);
+            GyroTotalMax = (float) Math.Min(rawPoints[0].gyro[0], 500 * 2 * Math.PI / 360);
+            GyroTotalMin = (float) Math.Max(rawPoints[0].gyro[0], -(500 * 2 * Math.PI / 360));
         }
 
         // for each axis like x, y, z
@@ -217,6 +217,7 @@ class IMUData
     // periodically (based on time window) store data points in a single averaged point at the correct rate
     public void addPoint(float time, double[] accel, double[] gyro, double temp)
     {
+        m_lastTime = time;
         if (time > currentWindowEndTime)
         {
             // just store the points if we are at the start.
@@ -227,10 +228,10 @@ class IMUData
 
                 // clear temp storage for next window
                 newPoints.Clear();
-
-                // do initialisation if we are at the start
-                currentWindowEndTime = roundToTimeWindowEnd(time);
             }
+
+            // do initialisation if we are at the start
+            currentWindowEndTime = roundToTimeWindowEnd(time);
         }
 
         // store the point in temp storage for the time window

@@ -189,10 +189,10 @@ class BeaconData
 
                 // clear temp storage for next window
                 newPoints.Clear();
-
-                // do initialisation if we are at the start
-                currentWindowEndTime = roundToTimeWindowEnd(time);
             }
+
+            // do initialisation if we are at the start
+            currentWindowEndTime = roundToTimeWindowEnd(time);
         }
 
         // store the point in temp storage for the time window
