@@ -140,7 +140,7 @@ namespace VIPSsurvey
                 beacon b = beacons[i];
                 x = b.x;
                 y = b.y;
-                z = b.upOrientation ? b.z + prismOffsetUp : b.z - prismOffsetUp;
+                z = prismHeight(b);
             }
             // Back into instrument axes: undo the offset, the rotation and the height.
             double a = settings.totalStationAngle * Math.PI / 180;
@@ -154,6 +154,8 @@ namespace VIPSsurvey
             double v = Math.Atan2(iz, Math.Sqrt(ix * ix + iy * iy)) * 180 / Math.PI;
             send(string.Format(CultureInfo.InvariantCulture, "@RSPOS,{0:0.0000},1,0.25,1,{1:0.0000},\r\n", h, v));
         }
+
+        double prismHeight(beacon b) { return b.upOrientation ? b.z + prismOffsetUp : b.z - prismOffsetUp; }
 
         private void sweepTimer_Tick(object sender, EventArgs e)
         {
@@ -229,7 +231,7 @@ namespace VIPSsurvey
                 waitingForLock = false;
                 if (cancelCheckSurvey) break;
 
-                double z = b.upOrientation ? b.z + prismOffsetUp : b.z - prismOffsetUp;
+                double z = prismHeight(b);
                 string line = !locked ? "Beacon " + b.beaconID + " : no lock\n"
                     : string.Format("Beacon {0} : dX {1:0.000}m, dY {2:0.000}m, dZ {3:0.000}m\n", b.beaconID,
                         robotTranslatedX - b.x, robotTranslatedY - b.y, robotTranslatedZ - z);
