@@ -230,7 +230,7 @@ class IMUData
                 newPoints.Clear();
             }
 
-            // do initialisation if we are at the start
+            // open the window this point falls in, the first one too
             currentWindowEndTime = roundToTimeWindowEnd(time);
         }
 

@@ -191,7 +191,7 @@ class BeaconData
                 newPoints.Clear();
             }
 
-            // do initialisation if we are at the start
+            // open the window this point falls in, the first one too
             currentWindowEndTime = roundToTimeWindowEnd(time);
         }
 
