@@ -7,8 +7,8 @@ using Xunit;
 namespace IndoorPositioningSystem.Tests
 {
     /// <summary>
-    /// Jobs L8 and L10 through the Bluetooth stand-in, whose radio sees the devices named in
-    /// BLUETOOTH_DEVICES_IN_RANGE (no radio when unset).
+    /// The Bluetooth upload and connection management through the Bluetooth stand-in, whose radio
+    /// sees the devices named in BLUETOOTH_DEVICES_IN_RANGE (no radio when unset).
     /// </summary>
     public class BluetoothTests : IDisposable
     {

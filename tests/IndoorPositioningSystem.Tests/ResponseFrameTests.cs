@@ -5,8 +5,8 @@ using Xunit;
 namespace IndoorPositioningSystem.Tests
 {
     /// <summary>
-    /// How ComPort finds a unit's response among the bytes received, which every serial job rests
-    /// on.
+    /// How ComPort finds a unit's response among the bytes received, which every serial command
+    /// rests on.
     /// </summary>
     public class ResponseFrameTests
     {

@@ -5,8 +5,8 @@ using Xunit;
 namespace IndoorPositioningSystem.Tests
 {
     /// <summary>
-    /// Jobs L6, L7 and L9: writing the sample site (rover 2001, beacons 1001 to 1004) to the
-    /// positioning-unit stand-in over a serial port, and the other unit commands.
+    /// Writing the sample site (rover 2001, beacons 1001 to 1004) to the positioning-unit
+    /// stand-in over a serial port, standard and dynamic, and the other unit commands.
     /// </summary>
     public class SerialUploadTests
     {

@@ -6,7 +6,7 @@ using Xunit;
 namespace IndoorPositioningSystem.Tests
 {
     /// <summary>
-    /// Jobs L1 to L5: open, edit, recalculate, save and check a site, and the byte layouts the unit
+    /// Opening, editing, recalculating, saving and checking a site, and the byte layouts the unit
     /// checks.
     /// </summary>
     public class SiteTests
