@@ -38,7 +38,7 @@ namespace VIPSsurvey
         public double prismOffsetUp = 0.0;
         public List<beacon> beacons = new List<beacon>();
 
-        // UserInput and checkSurvey reach these two as beaconSetup.
+        // Shared with UserInput and checkSurvey.
         public static DispatcherTimer sweepTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
         public static bool cancelCheckSurvey;
 

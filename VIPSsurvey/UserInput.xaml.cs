@@ -11,7 +11,6 @@ using System.Text.Encodings;
 using System.Text.Json;
 
 using System.Security.Policy;
-using beaconSetup = VIPSsurvey.MainWindow;
 
 namespace VIPSsurvey
 {
@@ -22,9 +21,9 @@ namespace VIPSsurvey
     {
 
         MainWindow window;
-        public UserInput(MainWindow beaconSetup)
+        public UserInput(MainWindow mainWindow)
         {
-            window = beaconSetup;
+            window = mainWindow;
             InitializeComponent();
 
             heightInputTextBox.Focus();
@@ -51,7 +50,7 @@ namespace VIPSsurvey
             window.settings.refID1 = refID1;
             window.settings.refID2 = refID2;
 
-            beaconSetup.sweepTimer.Stop();
+            MainWindow.sweepTimer.Stop();
             // A failed parse writes 0 into robotHeight.
             double.TryParse(heightInputTextBox.Text, out window.robotHeight);
             window.settings.useBeaconsAsReference = useBeaconsAsReferenceCheckBox.IsChecked.Value;
@@ -67,13 +66,13 @@ namespace VIPSsurvey
         }
         private void cancelButton_Click(object sender, RoutedEventArgs e)
         {
-            beaconSetup.sweepTimer.Stop();
+            MainWindow.sweepTimer.Stop();
             window.success = false;
             Close();
         }
         private void lockButton_Click(object sender, RoutedEventArgs e)
         {
-            beaconSetup.sweepTimer.Stop();
+            MainWindow.sweepTimer.Stop();
             // The pauses space out successive serial commands to the instrument.
             Thread.Sleep(250);
             string command = "@LLPOF,\r\n";
@@ -87,7 +86,7 @@ namespace VIPSsurvey
         }
         private void centreLaserButton_Click(object sender, RoutedEventArgs e)
         {
-            beaconSetup.sweepTimer.Stop();
+            MainWindow.sweepTimer.Stop();
             string command = "@SMOTR,\r\n";
             window.robotSerialPort.WriteLine(command);
             Thread.Sleep(250);
@@ -99,7 +98,7 @@ namespace VIPSsurvey
         private void originButton_Click(object sender, RoutedEventArgs e)
         {
 
-            beaconSetup.sweepTimer.Stop();
+            MainWindow.sweepTimer.Stop();
             if (window.ln150)
             {
 
@@ -164,7 +163,7 @@ namespace VIPSsurvey
         }
         private void northButton2_Click(object sender, RoutedEventArgs e)
         {
-            beaconSetup.sweepTimer.Stop();
+            MainWindow.sweepTimer.Stop();
             if (window.ln150)
             {
 
@@ -268,13 +267,13 @@ namespace VIPSsurvey
         {
 
             // The same button both starts and stops the sweep.
-            if (beaconSetup.sweepTimer.IsEnabled)
+            if (MainWindow.sweepTimer.IsEnabled)
             {
-                beaconSetup.sweepTimer.Stop();
+                MainWindow.sweepTimer.Stop();
             }
             else
             {
-                beaconSetup.sweepTimer.Start();
+                MainWindow.sweepTimer.Start();
                 // Commands are sent only when the port is open. The timer starts either way.
                 if (window.robotSerialPort.IsOpen)
                 {
@@ -287,7 +286,7 @@ namespace VIPSsurvey
         }
         private void referencePoint1Button_Click(object sender, RoutedEventArgs e)
         {
-            beaconSetup.sweepTimer.Stop();
+            MainWindow.sweepTimer.Stop();
             if (window.ln150)
             {
 
@@ -329,7 +328,7 @@ namespace VIPSsurvey
         }
         private void referecePoint2Button_Click(object sender, RoutedEventArgs e)
         {
-            beaconSetup.sweepTimer.Stop();
+            MainWindow.sweepTimer.Stop();
 
             if (window.ln150)
             {
@@ -387,7 +386,7 @@ namespace VIPSsurvey
 
 
 
-            beaconSetup.sweepTimer.Stop();
+            MainWindow.sweepTimer.Stop();
 
             if (window.ln150)
             {
@@ -446,7 +445,7 @@ namespace VIPSsurvey
             reShootRef2Button.Background = new SolidColorBrush(Colors.White);
             refEdit2.Background = new SolidColorBrush(Colors.White);
 
-            beaconSetup.sweepTimer.Stop();
+            MainWindow.sweepTimer.Stop();
 
             if (window.ln150)
             {
@@ -540,7 +539,7 @@ namespace VIPSsurvey
         }
         private void turnToZeroButton_Click(object sender, RoutedEventArgs e)
         {
-            beaconSetup.sweepTimer.Stop();
+            MainWindow.sweepTimer.Stop();
             string command = "@SMOTR,\r\n";
             window.robotSerialPort.WriteLine(command);
             Thread.Sleep(250);

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using beaconSetup = VIPSsurvey.MainWindow;
 
 namespace VIPSsurvey
 {
@@ -11,10 +10,10 @@ namespace VIPSsurvey
     {
         MainWindow window;
 
-        public checkSurvey(MainWindow beaconSetup)
+        public checkSurvey(MainWindow mainWindow)
         {
             InitializeComponent();
-            window = beaconSetup;
+            window = mainWindow;
         }
 
         private void outputTextBox_TextChanged(object sender, TextChangedEventArgs e)
@@ -25,7 +24,7 @@ namespace VIPSsurvey
 
         private void cancelButton_Click(object sender, RoutedEventArgs e)
         {
-            beaconSetup.cancelCheckSurvey = true;
+            MainWindow.cancelCheckSurvey = true;
             // Wakes whatever is blocked on the shared reset event so it can see the cancel flag
             // set above and stop.
             window.mre.Set();
