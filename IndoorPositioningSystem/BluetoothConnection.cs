@@ -35,7 +35,7 @@ namespace IndoorPositioningSystem
         /// </summary>
         public BluetoothConnection()
         {
-            Scan = new Racelogic.Core.Win.RacelogicCommand(ExecuteScan, CanScan);
+            Scan = new RacelogicCommand(ExecuteScan, CanScan);
         }
 
         /// <summary>

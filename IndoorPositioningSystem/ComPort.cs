@@ -386,7 +386,7 @@ namespace IndoorPositioningSystem
 			// The CRC covers everything from byte 8 up to the end of the frame, and the count
 			// passed is Count - 10, so the last 2 bytes (the little-endian CRC itself) are left
 			// out.
-			UInt32 calculatedCrc = Checksum.Calculate(data.GetRange(MinimumResponseLength - 2, data.Count - (MinimumResponseLength - 2)), Convert.ToUInt32(data.Count - MinimumResponseLength), 0x1021);
+			UInt32 calculatedCrc = Checksum.Calculate(data.GetRange(MinimumResponseLength - 2, data.Count - (MinimumResponseLength - 2)), Convert.ToUInt32(data.Count - MinimumResponseLength), PolynomialUnitType.PolynomialUnitCrc16Ccitt);
 			UInt16 messageCrc = Convert.ToUInt16((data[data.Count - 1] << 8) + data[data.Count - 2]);
 			return (calculatedCrc == messageCrc);
 		}

@@ -21,15 +21,15 @@ namespace IndoorPositioningSystem
     {
         #region Fields
         private ObservableCollection<string> portsList = new ObservableCollection<string>(SerialPort.GetPortNames());
-        internal SiteSetup Site { get; set; } = new SiteSetup();
+        internal SiteSetup SiteSetup { get; set; } = new SiteSetup();
         #endregion
 
         #region Constructors
         public Comms(Action<Queue<byte>> liveDataParser = null)
         {
             Port = new ComPort(liveDataParser);
-            ClosePort = new Racelogic.Core.Win.RacelogicCommand(this.ExecuteClosePort, this.CanClosePort);
-            OpenPort = new Racelogic.Core.Win.RacelogicCommand(this.ExecuteOpenPort, this.CanOpenPort);
+            ClosePort = new RacelogicCommand(this.ExecuteClosePort, this.CanClosePort);
+            OpenPort = new RacelogicCommand(this.ExecuteOpenPort, this.CanOpenPort);
         }
         #endregion
 
@@ -95,8 +95,8 @@ namespace IndoorPositioningSystem
         public bool EnterLpcMode(bool keepQuiet)
         {
             List<byte> response;
-            // This frame is built directly rather than through Site, so it does not depend on the
-            // site command tables. The trailing CRC is added here before sending.
+            // This frame is built directly rather than through SiteSetup, so it does not depend on
+            // the site command tables. The trailing CRC is added here before sending.
             Port.TxData(GetChecksumedData(new List<byte>() { 7, 5, 64 }).ToArray(), out response, 2000, false);
             // The reply must contain the echoed command byte followed by 1, together with its CRC.
             // Any other reply, or no reply within 2 seconds, counts as not entering LPC mode.
@@ -122,7 +122,7 @@ namespace IndoorPositioningSystem
             // does not sleep at all.
             if (now < retryTime)
             {
-                System.Threading.Thread.Sleep(retryTime - now);
+                Thread.Sleep(retryTime - now);
             }
             return IsResponseOk(response, GetChecksumedData(new List<byte>() { 255, 5, 0x02, 1 }).ToArray());
         }
@@ -179,23 +179,22 @@ namespace IndoorPositioningSystem
                     {
                         response.CopyTo(i, roverData, 0, 10);
                         // The CRC covers the 10 bytes starting at the header and is compared high
-                        // byte first. 0x1021 is the CCITT polynomial used elsewhere through
-                        // PolynomialUnitCrc16Ccitt.
-                        uint result = Checksum.Calculate(roverData, 10u, 0x1021u);
+                        // byte first.
+                        uint result = Checksum.Calculate(roverData, 10u, PolynomialUnitType.PolynomialUnitCrc16Ccitt);
                         if (response[i + 10] == (byte)(result >> 8) && response[i + 11] == (byte)result)
                         {
                             isRover = true;
                             // Each version field is little-endian. For example, bytes 0x02 and
                             // 0x01 at offsets 4 and 5 give firmVersion 0x0102 = 258.
-                            firmVersion = (int)response[i + 5];
+                            firmVersion = response[i + 5];
                             firmVersion <<= 8;
-                            firmVersion |= (int)response[i + 4];
-                            deployVersion = (int)response[i + 7];
+                            firmVersion |= response[i + 4];
+                            deployVersion = response[i + 7];
                             deployVersion <<= 8;
-                            deployVersion |= (int)response[i + 6];
-                            hardVersion = (int)response[i + 9];
+                            deployVersion |= response[i + 6];
+                            hardVersion = response[i + 9];
                             hardVersion <<= 8;
-                            hardVersion |= (int)response[i + 8];
+                            hardVersion |= response[i + 8];
                         }
                     }
                     if (isRover)
@@ -280,14 +279,14 @@ namespace IndoorPositioningSystem
             // mode, and a failure there stops the query.
             if (!isRover || (isRover && EnterLpcMode(keepQuiet)))
             {
-                System.Version BluetoothADCFirmwareVersion;
+                System.Version mainFirmwareVersion;
                 // The longer 10-second timeout leaves time for a unit that has just changed mode.
-                isConnected = GetFirmwareData(out BluetoothADCFirmwareVersion, out bluetoothFirmwareVersion, 10000) == TxDataResult.Success;
+                isConnected = GetFirmwareData(out mainFirmwareVersion, out bluetoothFirmwareVersion, 10000) == TxDataResult.Success;
                 // A rover reports the version read by the rover probe. Any other unit reports the
                 // main firmware version from the firmware data reply. Both become 0.0 if the query
                 // fails.
                 firmwareVersion = isConnected ? (isRover ? new System.Version(roverFirmwareVersion.Major, roverFirmwareVersion.Minor, roverFirmwareVersion.Build) :
-                    new System.Version(BluetoothADCFirmwareVersion.Major, BluetoothADCFirmwareVersion.Minor, BluetoothADCFirmwareVersion.Build)) : new System.Version();
+                    new System.Version(mainFirmwareVersion.Major, mainFirmwareVersion.Minor, mainFirmwareVersion.Build)) : new System.Version();
             }
             else
             {
@@ -306,7 +305,7 @@ namespace IndoorPositioningSystem
             TxDataResult result = SendCommand(CommandType.Get, Command.BeaconUniqueId, new byte[0], out response, timeoutMilliSeconds);
             // The identifier is the four bytes starting at offset 8, read little-endian. For
             // example, 01 00 00 00 gives 1. On failure it is 0.
-            identifier = (uint)(result == TxDataResult.Success ? this.ExtractIdentifier(response.Skip(8).Take(0x04).ToArray()) : 0);
+            identifier = result == TxDataResult.Success ? this.ExtractIdentifier(response.Skip(8).Take(0x04).ToArray()) : 0;
             return result;
         }
         public TxDataResult GetSiteIdentifier(out ushort identifier, int timeoutMilliSeconds = 5000)
@@ -361,8 +360,8 @@ namespace IndoorPositioningSystem
             List<byte> response;
             TxDataResult result = SendCommand(CommandType.Get, Command.GenerationData, new byte[0], out response, timeoutMilliSeconds);
             // Date and time are consecutive little-endian 32-bit values at offsets 8 and 12.
-            date = (uint)(result == TxDataResult.Success ? (int)this.ExtractIdentifier(response.Skip(8).Take(0x04).ToArray()) : 0);
-            time = (uint)(result == TxDataResult.Success ? (int)this.ExtractIdentifier(response.Skip(12).Take(0x04).ToArray()) : 0);
+            date = result == TxDataResult.Success ? this.ExtractIdentifier(response.Skip(8).Take(0x04).ToArray()) : 0;
+            time = result == TxDataResult.Success ? this.ExtractIdentifier(response.Skip(12).Take(0x04).ToArray()) : 0;
             return result;
         }
         public TxDataResult GetProtocolVersion(out int protocolVersion, int timeoutMilliSeconds = 5000)
@@ -402,7 +401,7 @@ namespace IndoorPositioningSystem
         }
         public void ResetMicrocontroller()
         {
-            SendCommand(Site.GetCommand('D', 'M', null), out List<byte> response, 2500);
+            SendCommand(SiteSetup.GetCommand('D', 'M', null), out List<byte> response, 2500);
         }
         public TxDataResult SetBeaconMapping(List<ValueTuple<byte, uint>> beaconMappings, out string errorMessage, byte maximumBeaconInformationPerCommand = 50, int timeoutMilliSeconds = 5000)
         {
@@ -658,7 +657,7 @@ namespace IndoorPositioningSystem
             Port.ClosePort();
             // The short pause gives the port time to close before the state change is announced to
             // bindings.
-            System.Threading.Thread.Sleep(100);
+            Thread.Sleep(100);
             RaisePropertyChanged("PortIsOpen");
         }
 
@@ -669,8 +668,8 @@ namespace IndoorPositioningSystem
         }
         private TxDataResult SendCommand(CommandType commandType, Command command, byte[] data, out List<byte> response, int timeoutMilliSeconds = 5000)
         {
-            // Site builds the complete frame from the command type, command and data.
-            return SendCommand(Site.GetCommandOrNull(commandType, command, data), out response, timeoutMilliSeconds);
+            // SiteSetup builds the complete frame from the command type, command and data.
+            return SendCommand(SiteSetup.GetCommandOrNull(commandType, command, data), out response, timeoutMilliSeconds);
         }
         private TxDataResult SendCommand(byte[] data, out List<byte> response, int timeoutMilliSeconds = 2500)
         {

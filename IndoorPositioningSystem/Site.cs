@@ -285,10 +285,7 @@ namespace IndoorPositioningSystem {
             protected internal set => base.HasChanged = value;
         }
         public string this[string propertyName] {
-            get {
-                string result = null;
-                return result;
-            }
+            get { return null; }
         }
         public string Error {
             get {
@@ -421,12 +418,12 @@ namespace IndoorPositioningSystem {
             // what SetPingTable sends; a null PingTable throws here.
             array = array.Append((byte)this.PingTable.Count).Append(pingElements);
             foreach (var e in this.PingTable) {
-                array = array.Append(e.Take((int)pingElements).ToArray());
+                array = array.Append(e.Take(pingElements).ToArray());
             }
             // CRC over configuration, beacons, radio, register count and registers, then ping
             // table. The unit compares against this value, so any change to these byte layouts or
             // their order must be made in the same way on both sides.
-            return (ushort)Racelogic.Core.Checksum.Calculate(array, (uint)array.Length, 0x1021);
+            return (ushort)Racelogic.Core.Checksum.Calculate(array, (uint)array.Length, PolynomialUnitType.PolynomialUnitCrc16Ccitt);
         }
         public VariantType Variant { get; private set; }
 
@@ -562,7 +559,7 @@ namespace IndoorPositioningSystem {
                                     connectedUnitType = IsConnectedUnitValidForCurrentConfiguration(connectedUnitType, uniqueId, site.SystemConfiguration, allowSavingOfSettings);
                                     if (connectedUnitType != ConnectedUnitType.None) {
                                         //Connected unit and site match
-                                        uploadedUnit = connectedUnitType != ConnectedUnitType.Rover ? (IVipsUnit)site.SystemConfiguration.Beacons.First(b => b.Identifier == uniqueId) : site.SystemConfiguration.Rovers.First(r => r.Identifier == uniqueId);
+                                        uploadedUnit = connectedUnitType != ConnectedUnitType.Rover ? site.SystemConfiguration.Beacons.First(b => b.Identifier == uniqueId) : site.SystemConfiguration.Rovers.First(r => r.Identifier == uniqueId);
                                         uploadedUnit.Status = BeaconStatus.Configuring;
 
                                         updateConnectedUnit?.Invoke($"{(connectedUnitType == ConnectedUnitType.Rover ? Resources.ConnectedToRover : Resources.ConnectedToBeacon)} ID: {uniqueId}");
@@ -638,7 +635,7 @@ namespace IndoorPositioningSystem {
                         commsResult = comPort.SetPingTable(site.NumberOfElementsInPingTable(site.PingTable), site.PingTable, out string message_SetPingtable, timeoutMilliseconds);
                         if (commsResult == TxDataResult.Success) {
                             updateStatus?.Invoke(bluetoothDesciptor + Resources.SetBeaconMapping);
-                            commsResult = comPort.SetBeaconMapping(site.BeaconMapping, out string message_setBeaconMapping, (byte)50, timeoutMilliseconds);
+                            commsResult = comPort.SetBeaconMapping(site.BeaconMapping, out string message_setBeaconMapping, 50, timeoutMilliseconds);
                             if (commsResult == TxDataResult.Success) {
                                 updateStatus?.Invoke(bluetoothDesciptor + Resources.SetSiteChecksum);
                                 commsResult = comPort.SetSiteConfigurationChecksum(site.Checksum(site.Identifier, protocolVersion), timeoutMilliseconds);
@@ -784,7 +781,7 @@ namespace IndoorPositioningSystem {
         public static void SaveConfigurationFile(string filename, Site site) {
             // Save time is stored as the creation time, so the saved file and later uploads carry
             // it.
-            site.CreationDateTime = System.DateTime.Now;
+            site.CreationDateTime = DateTime.Now;
             File.WriteAllText(filename, JsonConvert.SerializeObject(site, Formatting.Indented));
             site.OriginalPingTable = site.CopyPingTable(site.PingTable);
             site.FileName = filename;
@@ -1027,7 +1024,7 @@ namespace IndoorPositioningSystem {
         public ReadOnlyCollection<byte> AvailableRovers {
             get {
                 // Rovers are numbered from 1 to TotalRovers.
-                List<byte> result = new List<byte>((int)this.TotalRovers);
+                List<byte> result = new List<byte>(this.TotalRovers);
                 for (int i = 0; i < this.TotalRovers; ++i) {
                     result.Add((byte)(i + 1));
                 }

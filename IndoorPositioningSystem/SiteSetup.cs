@@ -126,7 +126,7 @@ namespace IndoorPositioningSystem
 				// payload gives length 7, then the payload, then the CRC-16 (poly 0x1021).
 				return new Byte[] { }.
 					Append(Convert.ToUInt32(data.Length + 2)).
-					Append(data).Append((UInt16)Checksum.Calculate(data, Convert.ToUInt32(data.Length), 0x1021));
+					Append(data).Append((UInt16)Checksum.Calculate(data, Convert.ToUInt32(data.Length), PolynomialUnitType.PolynomialUnitCrc16Ccitt));
 			}
 			else
 			{

@@ -22,7 +22,6 @@ namespace IndoorPositioningSystem
                 definedBeacons.Add(ApiBeacon.ConvertToApiBeacon(beacon));
 
             Defined = new ReadOnlyCollection<ApiBeacon>(definedBeacons);
-            definedBeacons = null;
         }
 
         public void Append(uint identifier, double eastXMetres, double northYMetres, double upZMetres, double delayMetres = 0)
@@ -160,7 +159,6 @@ namespace IndoorPositioningSystem
                 definedRovers.Add(ApiRover.ConvertToApiRover(rover));
 
             Defined = new ReadOnlyCollection<ApiRover>(definedRovers);
-            definedRovers = null;
         }
         
         public void SetDelay(ApiRover rover, double newDelayMetres)
@@ -288,7 +286,7 @@ namespace IndoorPositioningSystem
                 return (false, resultTuple.ErrorMessage, "");
 
             // Nothing is scanned when no rover or beacon is selected for Bluetooth upload.
-            if (site.SystemConfiguration.Rovers.Where(r => r.IsSelectedForBluetoothUpload).Select(r => r as IVipsUnit).Concat(site.SystemConfiguration.Beacons.Where(b => b.IsSelectedForBluetoothUpload).Select(b => b as IVipsUnit)).Count() == 0)
+            if (site.SystemConfiguration.Rovers.Where(r => r.IsSelectedForBluetoothUpload).Concat(site.SystemConfiguration.Beacons.Where(b => b.IsSelectedForBluetoothUpload)).Count() == 0)
                 return (false, BluetoothResources.NoDevicesSelectedForUploadViaBluetooth, BluetoothResources.NoDevicesSelectedForUploadViaBluetooth);
 
             onStatusUpdate?.Invoke(BluetoothResources.Scanning);
@@ -299,12 +297,12 @@ namespace IndoorPositioningSystem
                 return (false, BluetoothResources.CheckBluetoothIsEnabled, $"{bluetoothResultTuple.ErrorMessage}{Environment.NewLine}{BluetoothResources.CheckBluetoothIsEnabled}");
 
             //Set IVipsUnit BluetoothInfo for use later on.
-            SetBluetoothDeviceInfo(bluetooth.RacelogicVipsDevices, site.SystemConfiguration.Rovers.Select(r => r as IVipsUnit));
-            SetBluetoothDeviceInfo(bluetooth.RacelogicVipsDevices, site.SystemConfiguration.Beacons.Select(b => b as IVipsUnit));
+            SetBluetoothDeviceInfo(bluetooth.RacelogicVipsDevices, site.SystemConfiguration.Rovers);
+            SetBluetoothDeviceInfo(bluetooth.RacelogicVipsDevices, site.SystemConfiguration.Beacons);
 
             // This runs after SetBluetoothDeviceInfo, so a selected unit with null information was
             // not seen in this scan and is reported as out of range.
-            var unitsOutOfRange = new List<IVipsUnit>(site.SystemConfiguration.Rovers.Where(r => r.IsSelectedForBluetoothUpload && r.BluetoothInformation == null).Select(r => r as IVipsUnit).Concat(site.SystemConfiguration.Beacons.Where(b => b.IsSelectedForBluetoothUpload && b.BluetoothInformation == null).Select(b => b as IVipsUnit)));
+            var unitsOutOfRange = new List<IVipsUnit>(site.SystemConfiguration.Rovers.Where(r => r.IsSelectedForBluetoothUpload && r.BluetoothInformation == null).Concat(site.SystemConfiguration.Beacons.Where(b => b.IsSelectedForBluetoothUpload && b.BluetoothInformation == null)));
             var vipsUnitsTupleResult = await bluetooth.GetUnitsToUpdateViaBluetoothAsync(site, dynamicUpdate, onStatusUpdate);
             var failedUnits = new List<(IVipsUnit Unit, string ErrorMessage)>();
             var unitsUpdated = new List<IVipsUnit>();
@@ -334,8 +332,8 @@ namespace IndoorPositioningSystem
             onStatusUpdate?.Invoke("");
 
             // The API-side selection flags are copied back from the site units after the upload.
-            this.Rovers.UpdateIsSelectedForBluetoothUpload(TheSite.SystemConfiguration.Rovers.Select(r => r as IVipsUnit).ToList());
-            this.Beacons.UpdateIsSelectedForBluetoothUpload(TheSite.SystemConfiguration.Beacons.Select(b => b as IVipsUnit).ToList());
+            this.Rovers.UpdateIsSelectedForBluetoothUpload(TheSite.SystemConfiguration.Rovers.ToList<IVipsUnit>());
+            this.Beacons.UpdateIsSelectedForBluetoothUpload(TheSite.SystemConfiguration.Beacons.ToList<IVipsUnit>());
 
             var errorMessageString = string.Empty;
             if (failedUnits.Count == 0)
